@@ -24,7 +24,7 @@ namespace WebsiteViewControllerApp
             var copy = new Button { Text = "复制密钥", Width = 100, Height = 32, Location = new Point(120, 94) };
             var copyStatus = new Label { Text = "", AutoSize = true, ForeColor = Color.FromArgb(97, 115, 109), Location = new Point(20, 139) };
             var cancel = new Button { Text = "取消", DialogResult = DialogResult.Cancel, Width = 82, Height = 32, Location = new Point(230, 170) };
-            var save = new Button { Text = "保存", DialogResult = DialogResult.OK, Width = 82, Height = 32, Location = new Point(320, 170) };
+            var save = new Button { Text = "保存", Width = 82, Height = 32, Location = new Point(320, 170) };
             show.CheckedChanged += (s, e) => input.UseSystemPasswordChar = !show.Checked;
             copy.Click += (s, e) => {
                 // Clipboard.SetText rejects an empty string, and whitespace-only keys are refused
@@ -42,9 +42,9 @@ namespace WebsiteViewControllerApp
                     MessageBox.Show(this, "复制失败：" + exc.Message, "错误");
                 }
             };
-            // Setting DialogResult back to None keeps the dialog open on a blank key; otherwise
-            // the Save button's OK result would close it.
-            save.Click += (s, e) => { if (string.IsNullOrWhiteSpace(input.Text)) { MessageBox.Show(this, "请输入控制密钥。", "提示"); DialogResult = DialogResult.None; } };
+            // The OK result is set only for a non-blank key, so a blank key keeps the dialog open.
+            // A button-level OK result would not do: Mono closes a modal form as soon as it is set.
+            save.Click += (s, e) => { if (string.IsNullOrWhiteSpace(input.Text)) { MessageBox.Show(this, "请输入控制密钥。", "提示"); return; } DialogResult = DialogResult.OK; };
             AcceptButton = save; CancelButton = cancel;
             Controls.AddRange(new Control[] { note, input, show, copy, copyStatus, cancel, save });
         }

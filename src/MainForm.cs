@@ -123,7 +123,7 @@ namespace WebsiteViewControllerApp
                 {
                     File.WriteAllText(SettingsStore.LogPath, "尚无运行记录。" + Environment.NewLine, UTF8Encoding.UTF8);
                 }
-                Process.Start(new ProcessStartInfo(SettingsStore.LogPath) { UseShellExecute = true });
+                OpenWithShell(SettingsStore.LogPath);
             };
             saveButton.Click += delegate { SaveAndSchedule(); };
             footer.Controls.AddRange(new Control[] { note, log, startWithWindows, saveButton });
@@ -240,11 +240,25 @@ namespace WebsiteViewControllerApp
             };
             targetControls.Add(controls);
             // The shell opens the URL with the default handler.
-            open.Click += delegate { Process.Start(new ProcessStartInfo(target.url) { UseShellExecute = true }); };
+            open.Click += delegate { OpenWithShell(target.url); };
             refresh.Click += async delegate { await RefreshTargetAsync(controls); };
             add.Click += async delegate { await AddTargetAsync(controls); };
             page.Controls.AddRange(new Control[] { countLabel, count, updated, open, refresh, dailyLabel, minimum, between, maximum, enabled, add, amount, unit });
             return page;
+        }
+
+        /// <summary>
+        /// Opens a file or URL with its default handler. Mono's shell execute fails to start
+        /// xdg-open on some machines, so under Mono on Linux the target goes to xdg-open directly.
+        /// </summary>
+        private static void OpenWithShell(string target)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false });
+                return;
+            }
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
 
         private Button MakeButton(string text, Color color, int width)

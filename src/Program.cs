@@ -110,8 +110,9 @@ namespace WebsiteViewControllerApp
 
     static class SettingsStore
     {
-        internal const string SupabaseUrl = "https://your-project-ref.supabase.co";
-        internal const string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
+        // SUPABASE_URL and SUPABASE_PUBLISHABLE_KEY, when set, point the program at another endpoint.
+        internal static readonly string SupabaseUrl = Environment.GetEnvironmentVariable("SUPABASE_URL") ?? "https://your-project-ref.supabase.co";
+        internal static readonly string PublishableKey = Environment.GetEnvironmentVariable("SUPABASE_PUBLISHABLE_KEY") ?? "YOUR_SUPABASE_PUBLISHABLE_KEY";
         internal static readonly string DirectoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SoftwareToolkit", "WebsiteViewController");
         internal static readonly string ConfigPath = Path.Combine(DirectoryPath, "config.json");
         internal static readonly string LogPath = Path.Combine(DirectoryPath, "worker.log");
