@@ -121,7 +121,7 @@ namespace WebsiteViewControllerApp
                 Directory.CreateDirectory(SettingsStore.DirectoryPath);
                 if (!File.Exists(SettingsStore.LogPath))
                 {
-                    File.WriteAllText(SettingsStore.LogPath, "尚无运行记录。" + Environment.NewLine, UTF8Encoding.UTF8);
+                    File.WriteAllText(SettingsStore.LogPath, "尚无运行记录。" + Environment.NewLine, Encoding.UTF8);
                 }
                 OpenWithShell(SettingsStore.LogPath);
             };
