@@ -125,7 +125,7 @@ namespace WebsiteViewControllerApp
                 }
                 OpenWithShell(SettingsStore.LogPath);
             };
-            saveButton.Click += delegate { SaveAndSchedule(); };
+            saveButton.Click += delegate { SaveSettings(); };
             footer.Controls.AddRange(new Control[] { note, log, startWithWindows, saveButton });
             root.Controls.Add(footer, 0, 2);
 
@@ -382,7 +382,7 @@ namespace WebsiteViewControllerApp
             }
         }
 
-        private void SaveAndSchedule()
+        private void SaveSettings()
         {
             try
             {
