@@ -242,7 +242,7 @@ namespace WebsiteViewControllerApp
             // The shell opens the URL with the default handler.
             open.Click += delegate { OpenWithShell(target.url); };
             refresh.Click += async delegate { await RefreshTargetAsync(controls); };
-            add.Click += async delegate { await AddTargetAsync(controls); };
+            add.Click += async delegate { await IncreaseTargetAsync(controls); };
             page.Controls.AddRange(new Control[] { countLabel, count, updated, open, refresh, dailyLabel, minimum, between, maximum, enabled, add, amount, unit });
             return page;
         }
@@ -325,7 +325,7 @@ namespace WebsiteViewControllerApp
             }
         }
 
-        private async Task AddTargetAsync(TargetControls controls)
+        private async Task IncreaseTargetAsync(TargetControls controls)
         {
             try
             {
